@@ -145,7 +145,7 @@ namespace FileCrypt.Crypto
                             byte[] bin = new byte[128]; //This is intermediate storage for the decryption.
                             byte[] iv = new byte[mySym.BlockSize / 8];
                             byte[] salt = new byte[32];
-                            long rdlen = 0;              //This is the total number of bytes read.
+                            long rdlen = salt.Length + iv.Length; //This is the total number of bytes read.
                             
                             readAsBuffAsyncFromFile.Read(salt, 0, salt.Length);
                             readAsBuffAsyncFromFile.Read(iv, 0, iv.Length); 
@@ -312,7 +312,7 @@ namespace FileCrypt.Crypto
                             byte[] bin = new byte[128]; //This is intermediate storage for the decryption.
                             byte[] iv = new byte[mySym.BlockSize / 8];
                             byte[] salt = new byte[32];
-                            long rdlen = 0;              //This is the total number of bytes read.
+                            long rdlen = salt.Length + iv.Length; //This is the total number of bytes read.
 
                             readAsBuffAsyncFromFile.Read(salt, 0, salt.Length);
                             readAsBuffAsyncFromFile.Read(iv, 0, iv.Length);
