@@ -77,14 +77,15 @@ namespace FileCrypt.Crypto
  
                             mySym.GenerateIV();
                                 
-                            mySym.Key = passderivebytes.CryptDeriveKey("RC2", "SHA1", mySym.KeySize, mySym.IV);
+                            byte[] key = passderivebytes.CryptDeriveKey("RC2", "SHA1", mySym.KeySize, mySym.IV); //Kept, because the Key property only returns copies.
+                            mySym.Key = key;
                                 
-                            GCHandle gch = GCHandle.Alloc(mySym.Key, GCHandleType.Pinned);
+                            GCHandle gch = GCHandle.Alloc(key, GCHandleType.Pinned);
 
                             writeAsBuffAsyncToFile.Write(passderivebytes.Salt, 0, passderivebytes.Salt.Length); //Salt is stored, because it is needed for decrypt
                             writeAsBuffAsyncToFile.Write(mySym.IV, 0, mySym.IV.Length); //IV is written to file aswell, because it is needed for decrypt.
 
-                            using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateEncryptor(mySym.Key, mySym.IV), CryptoStreamMode.Write))
+                            using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateEncryptor(key, mySym.IV), CryptoStreamMode.Write))
                             {
                                 long totalBytes = readAsBuffAsyncFromFile.Length;
                                 int len;
@@ -103,7 +104,8 @@ namespace FileCrypt.Crypto
                                 
                             }
                             //Zeromem för nyckeln.
-                            CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), mySym.Key.Length);
+                            CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), key.Length);
+                            gch.Free();
                         }
                     }
                 }
@@ -154,11 +156,12 @@ namespace FileCrypt.Crypto
                         {
                                 mySym.IV = iv;
 
-                                mySym.Key = passderivebytes.CryptDeriveKey("RC2", "SHA1", mySym.KeySize, mySym.IV);
+                                byte[] key = passderivebytes.CryptDeriveKey("RC2", "SHA1", mySym.KeySize, mySym.IV); //Kept, because the Key property only returns copies.
+                                mySym.Key = key;
 
-                                GCHandle gch = GCHandle.Alloc(mySym.Key, GCHandleType.Pinned);
+                                GCHandle gch = GCHandle.Alloc(key, GCHandleType.Pinned);
                             
-                                using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(mySym.Key, mySym.IV), CryptoStreamMode.Write))
+                                using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(key, mySym.IV), CryptoStreamMode.Write))
                                 {
                                     long totalBytes = readAsBuffAsyncFromFile.Length;
                                     int len;
@@ -178,7 +181,8 @@ namespace FileCrypt.Crypto
                                     }
                                 }
                             //Zeromem för nyckeln
-                            CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), mySym.Key.Length);
+                            CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), key.Length);
+                            gch.Free();
                             }
                         }
                     }
@@ -240,14 +244,15 @@ namespace FileCrypt.Crypto
 
                         mySym.GenerateIV();
 
-                        mySym.Key = passderivebytes.CryptDeriveKey("3DES", "SHA1", mySym.KeySize, mySym.IV);
+                        byte[] key = passderivebytes.CryptDeriveKey("3DES", "SHA1", mySym.KeySize, mySym.IV); //Kept, because the Key property only returns copies.
+                        mySym.Key = key;
 
-                        GCHandle gch = GCHandle.Alloc(mySym.Key, GCHandleType.Pinned);
+                        GCHandle gch = GCHandle.Alloc(key, GCHandleType.Pinned);
 
                         writeAsBuffAsyncToFile.Write(passderivebytes.Salt, 0, passderivebytes.Salt.Length); //Salt is stored, because it is needed for decrypt
                         writeAsBuffAsyncToFile.Write(mySym.IV, 0, mySym.IV.Length); //IV is written to file aswell, because it is needed for decrypt.
 
-                        using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateEncryptor(mySym.Key, mySym.IV), CryptoStreamMode.Write))
+                        using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateEncryptor(key, mySym.IV), CryptoStreamMode.Write))
                         {
                             long totalBytes = readAsBuffAsyncFromFile.Length;
                             int len;
@@ -266,7 +271,8 @@ namespace FileCrypt.Crypto
 
                         }
                         //Zeromem för nyckeln.
-                        CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), mySym.Key.Length);
+                        CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), key.Length);
+                        gch.Free();
                     }
                     }
 
@@ -321,11 +327,12 @@ namespace FileCrypt.Crypto
                             {
                                 mySym.IV = iv;
 
-                                mySym.Key = passderivebytes.CryptDeriveKey("3DES", "SHA1", mySym.KeySize, mySym.IV);
+                                byte[] key = passderivebytes.CryptDeriveKey("3DES", "SHA1", mySym.KeySize, mySym.IV); //Kept, because the Key property only returns copies.
+                                mySym.Key = key;
 
-                                GCHandle gch = GCHandle.Alloc(mySym.Key, GCHandleType.Pinned);
+                                GCHandle gch = GCHandle.Alloc(key, GCHandleType.Pinned);
 
-                                using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(mySym.Key, mySym.IV), CryptoStreamMode.Write))
+                                using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(key, mySym.IV), CryptoStreamMode.Write))
                                 {
                                     long totalBytes = readAsBuffAsyncFromFile.Length;
                                     int len;
@@ -345,7 +352,8 @@ namespace FileCrypt.Crypto
                                     }
                                 }
                                 //Zeromem för nyckeln.
-                                CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), mySym.Key.Length);
+                                CryptoSecurity.ZeroMem(gch.AddrOfPinnedObject(), key.Length);
+                                gch.Free();
 
                             }
                         }
