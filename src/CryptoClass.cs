@@ -96,7 +96,7 @@ namespace FileCrypt.Crypto
 
                                     rdlen = rdlen + len; //Total read length of bytes.
 
-                                    ProgressChanged(totalBytes == 0 ? 100 : (int)Math.Round(((decimal)rdlen / (decimal)totalBytes) * 100)); //Progressbar in form event hnadler.
+                                    ProgressChanged(totalBytes == 0 ? 100 : (int)Math.Round(((decimal)rdlen / totalBytes) * 100)); //Progressbar in form event hnadler.
                                     
                                     encStream.Write(bin, 0, len); //Write from len from the input to the other file.
 
@@ -172,7 +172,7 @@ namespace FileCrypt.Crypto
 
                                         rdlen = rdlen + len; //Total read length of bytes.
 
-                                        ProgressChanged((int)Math.Round(((decimal)rdlen / (decimal)totalBytes) * 100)); //Progressbar in form event hnadler.
+                                        ProgressChanged((int)Math.Round(((decimal)rdlen / totalBytes) * 100)); //Progressbar in form event hnadler.
 
                                         if (len == 0)
                                             break; //Len should be used with decrypt. If 0, it is the end of the file.
@@ -263,7 +263,7 @@ namespace FileCrypt.Crypto
 
                                 rdlen = rdlen + len; //Total read length of bytes.
 
-                                ProgressChanged(totalBytes == 0 ? 100 : (int)Math.Round(((decimal)rdlen / (decimal)totalBytes) * 100)); //Progressbar in form event hnadler.
+                                ProgressChanged(totalBytes == 0 ? 100 : (int)Math.Round(((decimal)rdlen / totalBytes) * 100)); //Progressbar in form event hnadler.
 
                                 encStream.Write(bin, 0, len); //Write from len from the input to the other file.
 
@@ -343,7 +343,7 @@ namespace FileCrypt.Crypto
 
                                         rdlen = rdlen + len; //Total read length of bytes.
 
-                                        ProgressChanged((int)Math.Round(((decimal)rdlen / (decimal)totalBytes) * 100)); //Progressbar in form event hnadler.
+                                        ProgressChanged((int)Math.Round(((decimal)rdlen / totalBytes) * 100)); //Progressbar in form event hnadler.
 
                                         if (len == 0)
                                             break; //Len should be used with decrypt. If 0, it is the end of the file.
