@@ -161,7 +161,7 @@ namespace FileCrypt.Crypto
 
                                 GCHandle gch = GCHandle.Alloc(key, GCHandleType.Pinned);
                             
-                                using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(key, mySym.IV), CryptoStreamMode.Write))
+                                using (CryptoStream decStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(key, mySym.IV), CryptoStreamMode.Write))
                                 {
                                     long totalBytes = readAsBuffAsyncFromFile.Length;
                                     int len;
@@ -177,7 +177,7 @@ namespace FileCrypt.Crypto
                                         if (len == 0)
                                             break; //Len should be used with decrypt. If 0, it is the end of the file.
 
-                                        encStream.Write(bin, 0, len); //Write from len from the input to the other file.
+                                        decStream.Write(bin, 0, len); //Write from len from the input to the other file.
                                     }
                                 }
                             //Zeromem för nyckeln
@@ -332,7 +332,7 @@ namespace FileCrypt.Crypto
 
                                 GCHandle gch = GCHandle.Alloc(key, GCHandleType.Pinned);
 
-                                using (CryptoStream encStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(key, mySym.IV), CryptoStreamMode.Write))
+                                using (CryptoStream decStream = new CryptoStream(writeAsBuffAsyncToFile, mySym.CreateDecryptor(key, mySym.IV), CryptoStreamMode.Write))
                                 {
                                     long totalBytes = readAsBuffAsyncFromFile.Length;
                                     int len;
@@ -348,7 +348,7 @@ namespace FileCrypt.Crypto
                                         if (len == 0)
                                             break; //Len should be used with decrypt. If 0, it is the end of the file.
 
-                                        encStream.Write(bin, 0, len); //Write from len from the input to the other file.
+                                        decStream.Write(bin, 0, len); //Write from len from the input to the other file.
                                     }
                                 }
                                 //Zeromem för nyckeln.
